@@ -1,5 +1,5 @@
 using ReactiveUI;
-using ReactiveUI.Fody.Helpers;
+using ReactiveUI.SourceGenerators;
 using Resto.Front.Api.UI;
 using Serilog;
 using System;
@@ -13,17 +13,17 @@ using Plugin.Sdk.Wpf.ViewModels;
 
 namespace Plugin.App.Wpf.ViewModels
 {
-    public class NewPayActionViewModel : ReactiveObject, IRoutableViewModel
+    public partial class NewPayActionViewModel : ReactiveObject, IRoutableViewModel
     {
         private readonly Action _action;
         private readonly CompositeDisposable _disposables;
         private readonly ILogger _logger;
         
         [Reactive]
-        public bool DarkMode { get; set; }
+        public partial bool DarkMode { get; set; }
 
         [Reactive]
-        public bool EnableSpeechTemplate { get; set; }
+        public partial bool EnableSpeechTemplate { get; set; }
         
         public NewPayActionViewModel(ILogger logger, IScreen screen, Action action)
         {

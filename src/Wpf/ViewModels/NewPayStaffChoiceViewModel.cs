@@ -1,7 +1,7 @@
 using Clients.NewPay.Models;
 using Plugin.App.Interfaces;
 using ReactiveUI;
-using ReactiveUI.Fody.Helpers;
+using ReactiveUI.SourceGenerators;
 using Resto.Front.Api.UI;
 using Serilog;
 using System;
@@ -16,7 +16,7 @@ using Plugin.Sdk.Wpf.ViewModels;
 
 namespace Plugin.App.Wpf.ViewModels
 {
-    public class NewPayStaffChoiceViewModel : ReactiveObject, IRoutableViewModel
+    public partial class NewPayStaffChoiceViewModel : ReactiveObject, IRoutableViewModel
     {
         private readonly ITipsService _tipsService;
         private readonly CompositeDisposable _disposables;
@@ -71,13 +71,13 @@ namespace Plugin.App.Wpf.ViewModels
         }
         
         [Reactive]
-        public ObservableCollection<Staff> Staff { get; set; }
+        public partial ObservableCollection<Staff> Staff { get; set; }
         
         [Reactive]
-        public Staff ChosenStaff { get; set; }
+        public partial Staff ChosenStaff { get; set; }
         
         [Reactive]
-        public Staff EmptyStaff { get; set; }
+        public partial Staff EmptyStaff { get; set; }
         
         public Dispatcher Dispatcher => (HostScreen as AppRouterScreen).View.Dispatcher;
 

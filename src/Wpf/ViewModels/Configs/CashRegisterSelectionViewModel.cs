@@ -9,7 +9,7 @@ using Resto.Front.Api.UI;
 using System.Reactive;
 using DynamicData;
 using DynamicData.Binding;
-using ReactiveUI.Fody.Helpers;
+using ReactiveUI.SourceGenerators;
 using Serilog;
 using System;
 using System.Collections.Generic;
@@ -24,7 +24,7 @@ using System.Windows.Threading;
 
 namespace Plugin.App.Wpf.ViewModels.Configs
 {
-    public class CashRegisterSelectionViewModel : ReactiveObject, IRoutableViewModel
+    public partial class CashRegisterSelectionViewModel : ReactiveObject, IRoutableViewModel
     {
         private readonly CompositeDisposable _disposables;
         private readonly ILogger _logger;
@@ -88,13 +88,13 @@ namespace Plugin.App.Wpf.ViewModels.Configs
         public IViewManager ViewManager { get; }
         
         [Reactive]
-        public ObservableCollection<PosItem> Items { get; set; }
+        public partial ObservableCollection<PosItem> Items { get; set; }
         
         [Reactive]
-        public PosItem Item { get; set; }
+        public partial PosItem Item { get; set; }
         
         [Reactive]
-        public int ItemsCount { get; set; }
+        public partial int ItemsCount { get; set; }
         
         public ReactiveCommand<Unit, Unit> LoadPosItemsCommand { get; }
         

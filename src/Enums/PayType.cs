@@ -1,0 +1,6 @@
+namespace Plugin.App.Enums;
+
+public enum PayType
+{
+	Qr
+}
