@@ -230,6 +230,18 @@ public class PluginTests : IScreen
 	public RoutingState Router { get; } = new();
 
 	[Fact]
+	public void EveryDialogHasItsViewAndBothThemesAreCompiled()
+	{
+		using var reader = new ResourceReader(typeof(GuestQrViewModel).Assembly.GetManifestResourceStream("Plugin.g.resources"));
+		var resources = reader.Cast<DictionaryEntry>().Select(entry => entry.Key).ToList();
+		var views = new[] { typeof(NewPayActionViewModel), typeof(NewPayStaffChoiceViewModel), typeof(NewPayWaitViewModel), typeof(GuestQrViewModel),
+			typeof(NewPayConfiguratorViewModel), typeof(CashRegisterSelectionViewModel), typeof(UiConfiguratorViewModel) }
+			.Select(type => type.FullName.Substring(7).Replace("ViewModel", "View").Replace('.', '/').ToLowerInvariant() + ".baml");
+
+		Assert.All(views.Concat(["app/wpf/styles/theme.colors.dark.baml", "app/wpf/styles/theme.colors.light.baml"]), name => Assert.Contains(name, resources));
+	}
+
+	[Fact]
 	public async Task ConfiguratorSavesTheTokenAndGoesOnToTheCashRegisters()
 	{
 		var setup = new Setup(userToken: "");
