@@ -61,6 +61,29 @@ internal sealed class Setup : IGeneralConstantsService
 	}
 }
 
+/// <summary>The UI boundary: the cashier picks staff or closes the dialog; the guest pays or declines.</summary>
+internal class TillDouble(Staff chosenStaff, bool guestPays) : ViewService(null, null), IViewService
+{
+	public bool StaffDialogShown { get; private set; }
+
+	public new Staff ShowStaffChoise()
+	{
+		StaffDialogShown = true;
+		return chosenStaff;
+	}
+
+	/// <summary>Ends as the wait dialog does: a sale not paid is cancelled.</summary>
+	public new void ShowWaitPaymentDialog(IPurchaseService purchaseService, NewPayPaymentData paymentData)
+	{
+		NewPayStandIn.GuestAnswer(paymentData.SaleToken, guestPays);
+		if (purchaseService.IsPaid(paymentData.SaleToken, true) != PayStatus.Paid)
+		{
+			paymentData.Success = false;
+			paymentData.ErrorMessage = "Оплата была отменена.";
+		}
+	}
+}
+
 /// <summary>A compound item, its component or a modifier: each role reads its own members.</summary>
 internal class Part : IOrderCompoundItem, IOrderCompoundItemComponent, IOrderModifierItem, IModifier, IGroupModifier
 {
@@ -230,6 +253,19 @@ public class PluginTests : IScreen
 	public RoutingState Router { get; } = new();
 
 	[Fact]
+	public void StartRegistersThePaymentSystemAndBothButtonsAndDisposeRemovesThem()
+	{
+		var host = new Setup().Host;
+		var plugin = host.LoadPlugin(typeof(NewPayPlugin).Assembly);
+		Assert.Equal("NewPay", host.PaymentSystems.Single().PaymentSystemKey);
+		Assert.Equal(["Настройки NewPay", "Настройки интерфейса"], host.Buttons.Select(button => button.Caption));
+
+		plugin.Dispose();
+		Assert.Empty(host.PaymentSystems);
+		Assert.Empty(host.Buttons);
+	}
+
+	[Fact]
 	public void EveryDialogHasItsViewAndBothThemesAreCompiled()
 	{
 		using var reader = new ResourceReader(typeof(GuestQrViewModel).Assembly.GetManifestResourceStream("Plugin.g.resources"));
@@ -253,4 +289,38 @@ public class PluginTests : IScreen
 		Assert.Equal("user", setup.Config.Load().UserToken);
 		Assert.IsType<CashRegisterSelectionViewModel>(Router.GetCurrentViewModel());
 	}
+
+	[Fact]
+	public void PaidOrderKeepsItsSaleAndReturnRefundsIt()
+	{
+		var setup = new Setup();
+		var till = new TillDouble(null, guestPays: true);
+		var context = new PaymentDataContext();
+
+		Processor(setup, till).Pay(100, new Order(), context);
+		var customData = JsonConvert.DeserializeObject<NewPayCustomData>(context.CustomData);
+		Assert.False(till.StaffDialogShown);
+		Assert.Equal(PayType.Qr, customData.PayType);
+		Assert.Equal(PayStatus.Paid, setup.Purchase.IsPaid(customData.SaleToken, true));
+
+		Processor(setup, till).ReturnPayment(100, context);
+		Assert.Equal(PayStatus.Cancelled, setup.Purchase.IsPaid(customData.SaleToken, true));
+
+		setup.SetConfig(config => config.UserToken = "");
+		Assert.Throws<PaymentActionFailedException>(() => Processor(setup, till).ReturnPayment(100, context));
+	}
+
+	[Fact]
+	public void TipsAskForStaffAndClosingTheDialogAbortsThePayment()
+	{
+		var setup = new Setup(tipsActivated: true);
+		Assert.Throws<PaymentActionCancelledException>(() => Processor(setup, new TillDouble(null, true)).Pay(100, new Order(), new PaymentDataContext()));
+
+		var till = new TillDouble(new Staff { Name = "Анна" }, guestPays: false);
+		var declined = Assert.Throws<PaymentActionFailedException>(() => Processor(setup, till).Pay(100, new Order(), new PaymentDataContext()));
+		Assert.True(till.StaffDialogShown);
+		Assert.Equal("Оплата была отменена.", declined.Message);
+	}
+
+	private static NewPayPaymentProcessor Processor(Setup setup, TillDouble till) => new(setup.Config, setup.Purchase, till);
 }
