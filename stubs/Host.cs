@@ -75,7 +75,7 @@ namespace Host
 			var host = new HostStandIn(Path.Combine(folder, "PluginConfigs"), ConfigurationManager.AppSettings["AdminPin"]);
 			using var plugin = host.LoadPlugin(Assembly.LoadFrom(Path.Combine(folder, "Plugin.dll")));
 			var processor = host.PaymentSystems.Single();
-			Console.WriteLine($"{processor.PaymentSystemKey}:");
+			Console.WriteLine($"Платёжная система {processor.PaymentSystemKey} зарегистрирована.");
 			host.Buttons.ForEach(button => Console.WriteLine($"button {host.Buttons.IndexOf(button) + 1}: {button.Caption}"));
 			Console.WriteLine("pay NAME PRICE AMOUNT[; ...] | return | button N | guest pay | guest decline | quit");
 			(decimal Sum, PaymentDataContext Context) last = default;
