@@ -88,6 +88,7 @@ namespace Resto.Front.Api.Data.Orders
 	{
 		IProduct Product { get; }
 		decimal Price { get; }
+		IReadOnlyList<IOrderModifierItem> Modifiers { get; }
 	}
 
 	public interface IOrderModifierItem

@@ -98,6 +98,7 @@ internal class Part : IOrderCompoundItem, IOrderCompoundItemComponent, IOrderMod
 	public IProduct Product { get; set; }
 	public decimal Price { get; set; }
 	public decimal ResultSum { get; set; }
+	public IReadOnlyList<IOrderModifierItem> Modifiers { get; set; }
 	public IReadOnlyList<IModifier> Items { get; set; }
 }
 
@@ -174,7 +175,7 @@ public class ServiceTests
 		var compound = new Part
 		{
 			Amount = 2,
-			PrimaryComponent = new Part { Product = new Product("Пицца", 0), Price = 300 },
+			PrimaryComponent = new Part { Product = new Product("Пицца", 0), Price = 300, Modifiers = [new Part { ResultSum = 40 }] },
 			SecondaryComponent = new Part { Price = 200 },
 			CommonModifiers = [new Part { ResultSum = 50 }],
 			AvailableCommonGroupModifiers = [new Part { Items = [new Part { Product = new Product("Сыр", 20) }, new Part()] }],
@@ -184,7 +185,7 @@ public class ServiceTests
 		new PurchaseService(client, new CachingService(), Logger.None, null).CreateAndGetPayData(0,
 			[new ServiceItem(new Product("Доставка", 0), 100), new ProductItem(new Product("Кофе", 150), 3), new ProductItem(new Product(null, 70), 1), compound]);
 
-		Assert.Equal(["Доставка 1 100", "Кофе 3 150", "Пицца 2 580"], client.Items.Select(item => $"{item.Title} {item.Amount} {item.Price}"));
+		Assert.Equal(["Доставка 1 100", "Кофе 3 150", "Пицца 2 590"], client.Items.Select(item => $"{item.Title} {item.Amount} {item.Price}"));
 	}
 
 	[Fact]
@@ -199,7 +200,7 @@ public class ServiceTests
 		NewPayStandIn.GuestAnswer(declined, false);
 
 		var version = Environment.OSVersion.Version;
-		Assert.Equal(version.Major >= 6 && version.Minor >= 2 ? PayStatus.Paid : PayStatus.NotPaid, purchase.IsPaid(sale, false));
+		Assert.Equal(version >= new Version(6, 2) ? PayStatus.Paid : PayStatus.NotPaid, purchase.IsPaid(sale, false));
 		Assert.Equal(PayStatus.Paid, purchase.IsPaid(sale, true));
 		Assert.Equal(PayStatus.Cancelled, purchase.IsPaid(declined, true));
 		Assert.Equal(PayStatus.NoConnection, purchase.IsPaid("unknown", true));

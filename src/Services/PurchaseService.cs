@@ -79,10 +79,10 @@ namespace Plugin.App.Services
 			var osVersion = Environment.OSVersion.Version;
 			_logger.Information("[OS version] minor: {minor}, major: {major}", osVersion.Minor, osVersion.Major);
 
-			// The live socket wait starts only when major is at least 6 and minor at least 2.
+			// The live socket wait starts only from OS version 6.2 on.
 			// IsPaid tests the opposite condition to choose polling, so keep the two checks in
 			// step.
-			if (osVersion.Major >= 6 && osVersion.Minor >= 2)
+			if (osVersion >= new Version(6, 2))
 			{
 				_webSocketClient.PaymentWaiting(
 					responce.Data.DataSocket.WebWocketServer,
@@ -183,7 +183,7 @@ namespace Plugin.App.Services
 					var osVersion = Environment.OSVersion.Version;
 					// On the polling path, the real status is cached for 5 seconds, so the service
 					// is asked at most once per 5 seconds per sale.
-					if (osVersion.Major < 6 || (osVersion.Major >= 6 && osVersion.Minor < 2))
+					if (osVersion < new Version(6, 2))
 					{
 						options.AbsoluteExpiration = DateTimeOffset.Now.AddSeconds(5);
 						return ForcePaidCheck(saleToken);
@@ -293,15 +293,13 @@ namespace Plugin.App.Services
 
 						if (item is IOrderCompoundItem compoundItem)
 						{
-							// Price is both component prices plus all modifier sums. Absent
+							// Price is both component prices plus the chosen modifiers' sums. Absent
 							// collections and null prices count as 0, e.g. 300 + 200 + 50 = 550.
 							var summCost = compoundItem.PrimaryComponent?.Price ?? 0;
 							summCost += compoundItem.SecondaryComponent?.Price ?? 0;
 							summCost += compoundItem.CommonModifiers?.Sum(modifier => modifier.ResultSum) ?? 0;
-							summCost += compoundItem.AvailableCommonGroupModifiers?.Sum(modifier => modifier.Items.Sum(childModifer => childModifer.Product?.Price)) ?? 0;
-							summCost += compoundItem.AvailableCommonSimpleModifiers?.Sum(modifier => modifier.Product.Price) ?? 0;
-							summCost += compoundItem.AvailableComponentGroupModifiers?.Sum(modifier => modifier.Items.Sum(childModifer => childModifer.Product?.Price)) ?? 0;
-							summCost += compoundItem.AvailableComponentSimpleModifiers?.Sum(modifier => modifier.Product.Price) ?? 0;
+							summCost += compoundItem.PrimaryComponent?.Modifiers?.Sum(modifier => modifier.ResultSum) ?? 0;
+							summCost += compoundItem.SecondaryComponent?.Modifiers?.Sum(modifier => modifier.ResultSum) ?? 0;
 
 							return new OrderItem()
 							{
