@@ -46,7 +46,7 @@ namespace Clients.NewPay
 		public RestResponse<CreateSaleResponse> Create(decimal sum, List<OrderItem> items, List<Staff> staff) => Reply(config =>
 		{
 			var token = Guid.NewGuid().ToString("N");
-			Sales[token] = new Sale(config.PosKey, sum, items, staff, DateTime.Now.AddSeconds(config.PayLifetimeInSecond));
+			Sales[token] = new Sale(DateTime.Now.AddSeconds(config.PayLifetimeInSecond));
 			LastSaleToken = _saleInProgress = token;
 			return new CreateSaleResponse
 			{
@@ -132,9 +132,8 @@ namespace Clients.NewPay
 			Cancelled
 		}
 
-		private class Sale(string posKey, decimal sum, List<OrderItem> items, List<Staff> staff, DateTime expiresAt)
+		private class Sale(DateTime expiresAt)
 		{
-			public (string PosKey, decimal Sum, List<OrderItem> Items, List<Staff> Staff) Order { get; } = (posKey, sum, items, staff);
 			public bool? Paid { get; set; }
 			public Action<OnPayCallbackResponce> OnPay { get; set; }
 
