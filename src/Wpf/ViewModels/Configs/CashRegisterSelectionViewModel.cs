@@ -111,12 +111,10 @@ namespace Plugin.App.Wpf.ViewModels.Configs
             return Observable.StartAsync(() => Task.Factory.StartNew(() =>
             {
                 var config = _configurationService.Load();
-                var posList = _posClient.GetPosList()
+                var items = _posClient.GetPosList()
                     ?.Select(item => new PosItem { Name = item.PosName, Key = item.PosKey, Selected = item.PosKey == config.PosKey })
                     ?.ToList() ?? Enumerable.Empty<PosItem>().ToList();
 
-                var items = posList;
-                
                 Dispatcher.Invoke(() =>
                 {
                     ItemsCount = items?.Count() ?? 0;
